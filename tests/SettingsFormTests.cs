@@ -104,7 +104,11 @@ public sealed class SettingsFormTests : IDisposable
         using var dialog = new KeyCaptureDialog();
         var processCmdKey = typeof(KeyCaptureDialog).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance);
         dialog.Shown += (_, _) =>
+        {
             processCmdKey.Invoke(dialog, new object[] { Message.Create(dialog.Handle, 0x100, (IntPtr)Keys.Escape, IntPtr.Zero), Keys.Escape | Keys.Shift });
+            // Ends the dialog should the key not have closed it, so the test fails rather than waits.
+            dialog.Close();
+        };
 
         Assert.Equal(DialogResult.OK, dialog.ShowDialog());
         Assert.Equal(Keys.Escape, dialog.CapturedKey);
