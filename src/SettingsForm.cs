@@ -465,14 +465,14 @@ public sealed class SettingsForm : Form
         // The outline checkbox reflects only whether the stored border colour has any alpha, not
         // its exact value.
         _border.Checked = _settings.BorderColorValue.A > 0;
-        _cornerRadius.Value = ClampDecimal((decimal)_settings.CornerRadius, _cornerRadius);
+        _cornerRadius.Value = ClampDecimal(_settings.CornerRadius, _cornerRadius);
 
         // Shifts by one to match the list and clamps it, so a stored DisplayIndex of 3 with two
         // screens gives 4, which is clamped to item 2, "Display 2".
         _display.SelectedIndex = Math.Clamp(_settings.DisplayIndex + 1, 0, _display.Items.Count - 1);
         _anchor.SelectedIndex = (int)_settings.Anchor;
-        _offsetX.Value = ClampDecimal((decimal)_settings.OffsetX, _offsetX);
-        _offsetY.Value = ClampDecimal((decimal)_settings.OffsetY, _offsetY);
+        _offsetX.Value = ClampDecimal(_settings.OffsetX, _offsetX);
+        _offsetY.Value = ClampDecimal(_settings.OffsetY, _offsetY);
 
         _keepExcludedInCombos.Checked = _settings.KeepExcludedKeysInCombos;
         ReloadExclusions();
